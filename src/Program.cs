@@ -60,7 +60,7 @@ namespace TgzToPstConvertor
             char sep = Path.DirectorySeparatorChar;
             arrSelectedFolders.Clear();
             foreach (string dir in new[] { root }.Concat(Directory.GetDirectories(root, "*", SearchOption.AllDirectories))
-                .Where(d => Directory.GetFiles(d, "*.eml").Length > 0).OrderBy(d => d, StringComparer.Ordinal))
+                .Where(d => Directory.EnumerateFiles(d, "*.eml").Any()).OrderBy(d => d, StringComparer.Ordinal))
             {
                 string name = dir.Substring(root.Length).TrimStart(sep);
                 arrSelectedFolders.Add(new FolderInfoClass
