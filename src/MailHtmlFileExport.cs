@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Aspose.Email;
 
 namespace TgzToPstConvertor
@@ -195,16 +196,9 @@ namespace TgzToPstConvertor
                 return true;
             if (t.Length >= 5 && string.Compare(t, 0, "<html", 0, 5, StringComparison.OrdinalIgnoreCase) == 0)
                 return true;
-            // The tag test is a substring search, so plain text that mentions "<p" or "<br"
-            // anywhere is treated as HTML and not escaped.
-            string lower = t.ToLowerInvariant();
-            return lower.IndexOf("<div", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<p", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<br", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<table", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<body", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<span", StringComparison.Ordinal) >= 0
-                || lower.IndexOf("<head", StringComparison.Ordinal) >= 0;
+            // A tag name counts only when whitespace, "/" or ">" follows it, so plain text that
+            // quotes an address such as "<paul@example.com>" is not taken for HTML.
+            return Regex.IsMatch(t, @"<(div|p|br|table|body|span|head)[\s/>]", RegexOptions.IgnoreCase);
         }
 
         private static string GetBodyHtml(MailMessage mailMessage, string sourceEmlPath)

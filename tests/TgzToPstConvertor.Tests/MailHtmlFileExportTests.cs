@@ -61,6 +61,8 @@ namespace TgzToPstConvertor.Tests
         {
             Assert.Equal("<pre style=\"white-space:pre-wrap;font-family:Segoe UI,Arial,sans-serif;font-size:14px;\">a &amp; b\nc</pre>",
                 Save(new MailMessage { Body = "a & b\nc" }, false, false));
+            Assert.EndsWith(">Paul &lt;paul@example.com&gt;\nBruce &lt;bruce@example.com&gt;</pre>",
+                Save(new MailMessage { Body = "Paul <paul@example.com>\nBruce <bruce@example.com>" }, false, false));
         }
 
         [Fact]
