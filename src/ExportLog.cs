@@ -31,9 +31,11 @@ namespace TgzToPstConvertor
         private static void CloseWriterLocked()
         {
             if (_writer == null) return;
-            // Errors from flush or dispose are swallowed so closing never throws; _writer is
-            // always reset to null afterwards. Callers must hold Sync.
-            try { _writer.Flush(); _writer.Dispose(); } catch { }
+            // Errors from flush or dispose are swallowed so closing never throws; Dispose runs
+            // even when Flush throws, and _writer is always reset to null afterwards. Callers
+            // must hold Sync.
+            try { _writer.Flush(); } catch { }
+            try { _writer.Dispose(); } catch { }
             _writer = null;
         }
 
