@@ -1,8 +1,4 @@
 using System;
-using System.Net.Mail;
-using System.Net.Mime;
-using System.IO;
-using IoPath = System.IO.Path;
 
 namespace TgzToPstConvertor
 {
