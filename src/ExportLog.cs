@@ -108,9 +108,9 @@ namespace TgzToPstConvertor
                 _writer.WriteLine("Date filter: " + o.DateFromUtc.ToString("dd-MM-yyyy") + " – " + o.DateToUtc.ToString("dd-MM-yyyy"));
             else
                 _writer.WriteLine("Date filter: (off)");
-            _writer.WriteLine("To filter: " + Quoted(o.FilterTo));
-            _writer.WriteLine("From filter: " + Quoted(o.FilterFrom));
-            _writer.WriteLine("Subject filter: " + Quoted(o.FilterSubject));
+            _writer.WriteLine("To filter: " + TextOrEmpty(o.FilterTo));
+            _writer.WriteLine("From filter: " + TextOrEmpty(o.FilterFrom));
+            _writer.WriteLine("Subject filter: " + TextOrEmpty(o.FilterSubject));
             _writer.WriteLine("Exclude deleted/trash: " + YesNo(o.ExcludeDeletedItems));
             _writer.WriteLine("Remove duplicates: " + YesNo(o.RemoveDuplicateEmails));
             _writer.WriteLine("Naming: " + DescribeNaming(o));
@@ -154,7 +154,7 @@ namespace TgzToPstConvertor
 
         private static string YesNo(bool v) { return v ? "Yes" : "No"; }
 
-        private static string Quoted(string s)
+        private static string TextOrEmpty(string s)
         {
             // Null and empty both show as "(empty)" so an unset filter is visible in the log.
             if (string.IsNullOrEmpty(s)) return "(empty)";
